@@ -1077,6 +1077,24 @@ namespace Redeem
             r.Register<ZPackage>(RPC_GiveItems, OnRpcGiveItems_Client);
         }
 
+        // A ZNet abre a ZRoutedRpc da sessão no Awake: registra os RPCs logo depois.
+        [HarmonyPatch(typeof(ZNet), "Awake")]
+        private static class ZNetAwakePatch
+        {
+            private static void Postfix() => RegisterRpcs();
+        }
+
+        // Comando de console `redeem <código>`; código vazio fica para a checagem de ClientRequestRedeem.
+        [HarmonyPatch(typeof(Terminal), nameof(Terminal.InitTerminal))]
+        private static class TerminalInitPatch
+        {
+            private static void Postfix()
+            {
+                new Terminal.ConsoleCommand("redeem", "<code> - redeems a code",
+                    args => ClientRequestRedeem(args.Args.Length > 1 ? args.Args[1] : ""));
+            }
+        }
+
         // O cliente só aceita resposta cujo sender seja o server peer id; o servidor aceita
         // request do próprio jogador do host (sender == ZRoutedRpc.m_id) ou de um peer
         // remoto conectado.

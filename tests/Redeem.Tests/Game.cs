@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -26,12 +27,54 @@ namespace Redeem.Tests
 
         internal static string CfgPath => Plugin.Config.ConfigFilePath;
 
-        // Uma sessão nova com uma pasta de config só dela; devolve a sua pasta Redeem_data.
+        // Uma sessão nova com uma pasta de config só dela, passado o primeiro poll; devolve a sua pasta Redeem_data.
         internal static string OpenWorld(bool isServer = true, bool openServer = true)
         {
             Paths.ConfigPath = Path.Combine(Root, Guid.NewGuid().ToString("N"));
             Host.Program.OpenWorld(isServer, openServer);
+            Advance(2);
             return Path.Combine(Paths.ConfigPath, "Redeem_data");
+        }
+
+        // Um peer remoto conectado a este servidor.
+        internal static long Connect(string name)
+        {
+            var peer = new ZNetPeer { m_uid = Random.Shared.NextInt64(1, long.MaxValue), m_playerName = name };
+            ZNet.instance.m_peers.Add(peer);
+            return peer.m_uid;
+        }
+
+        // Entrega pela rede a chamada de um peer e devolve o que o servidor mandou de volta a ele:
+        // o token da resposta com os seus argumentos, ou o nome do RPC.
+        internal static string Call(long peer, string method, string code)
+        {
+            ZRoutedRpc rpc = ZRoutedRpc.instance;
+            int before = rpc.m_sent.Count;
+            rpc.Deliver(peer, method, code);
+            var (_, sent, parameters) = rpc.m_sent.Skip(before).Single(s => s.Target == peer);
+            if (sent != "VD_RedeemResult")
+                return sent;
+            ZPackage result = parameters.ReadPackage();
+            result.ReadBool();
+            string answer = result.ReadString();
+            for (int i = result.ReadInt(); i > 0; i--)
+                answer += " " + result.ReadString();
+            return answer;
+        }
+
+        internal static string Ask(long peer, string code) => Call(peer, "VD_RedeemRequest", code);
+
+        internal static string Ack(long peer, string code) => Call(peer, "VD_AckDelivery", code);
+
+        // O que o jogo mostrou no console enquanto a ação rodava.
+        internal static string Shown(Action action)
+        {
+            TextWriter console = Console.Out;
+            var shown = new StringWriter();
+            Console.SetOut(shown);
+            try { action(); }
+            finally { Console.SetOut(console); }
+            return shown.ToString();
         }
 
         // Avança o tempo do jogo, em quadros de 0,25 s.

@@ -42,16 +42,10 @@ namespace Redeem.Tests
         [Fact]
         public void OnlyAServerSessionCreatesTheDataFiles()
         {
-            string client = Game.OpenWorld(isServer: false);
-            Game.Advance(2.5);
-            Assert.False(Directory.Exists(client));
-
-            string singlePlayer = Game.OpenWorld(openServer: false);
-            Game.Advance(2.5);
-            Assert.False(Directory.Exists(singlePlayer));
+            Assert.False(Directory.Exists(Game.OpenWorld(isServer: false)));
+            Assert.False(Directory.Exists(Game.OpenWorld(openServer: false)));
 
             string server = Game.OpenWorld();
-            Game.Advance(2.5);
             string[] files = { "packages.yml", "code.active.yml", "code.claimed.yml", "code.insert.yml" };
             Assert.All(files, f => Assert.True(File.Exists(Path.Combine(server, f)), f));
             Assert.Contains("Id: starter", File.ReadAllText(Path.Combine(server, "packages.yml")));
