@@ -146,7 +146,7 @@ namespace BepInEx.Configuration
             set
             {
                 _value = value;
-                if (ConfigFile.SaveOnConfigSet)
+                if (ConfigFile?.SaveOnConfigSet == true)
                     ConfigFile.Save();
             }
         }
@@ -180,13 +180,11 @@ namespace BepInEx.Configuration
             if (bound != null)
                 return (ConfigEntry<T>)bound;
 
-            var entry = new ConfigEntry<T> { ConfigFile = this, Section = section, Key = key, Description = configDescription };
-            bool saveOnSet = SaveOnConfigSet;
-            SaveOnConfigSet = false;
-            entry.Value = defaultValue;
+            // Ainda sem ConfigFile: os valores iniciais não gravam o arquivo.
+            var entry = new ConfigEntry<T> { Section = section, Key = key, Description = configDescription, Value = defaultValue };
             if (_fileValues.TryGetValue((section, key), out string text))
                 entry.BoxedValue = text;
-            SaveOnConfigSet = saveOnSet;
+            entry.ConfigFile = this;
             _entries.Add(entry);
             if (SaveOnConfigSet)
                 Save();
@@ -221,8 +219,8 @@ namespace BepInEx.Configuration
                 string line = raw.Trim();
                 if (line.StartsWith("[") && line.EndsWith("]"))
                     section = line.Substring(1, line.Length - 2).Trim();
-                else if (!line.StartsWith("#") && line.Contains('='))
-                    _fileValues[(section, line.Substring(0, line.IndexOf('=')).Trim())] = line.Substring(line.IndexOf('=') + 1).Trim();
+                else if (!line.StartsWith("#") && line.Split('=', 2) is { Length: 2 } pair)
+                    _fileValues[(section, pair[0].Trim())] = pair[1].Trim();
             }
 
             foreach (ConfigEntryBase entry in _entries)
