@@ -83,7 +83,8 @@ namespace Redeem
         // Bloqueio automático após exceder o limite (15 min).
         private const int BlockSeconds = 900;
 
-        // TTL da marca de "código em entrega" (caso o cliente nunca mande ACK).
+        // TTL da marca de "código em entrega". Sem uso: a marca fica até o ACK do dono, pois
+        // um cliente que omite o ACK pode já ter os itens e pediria o mesmo code de novo.
         private const int InFlightTimeoutSeconds = 60;
 
         // Tamanho máximo aceito para code/package em requisições, arquivos YAML e
@@ -953,7 +954,7 @@ namespace Redeem
         }
 
         // Entrega: o cliente confirma com ACK só depois de colocar todos os itens. Sem ACK
-        // o código continua em code.active.yml e a marca in-flight expira sozinha.
+        // o código continua em code.active.yml, marcado in-flight, e não é reenviado.
         private static void OnRpcGiveItems_Client(long sender, ZPackage package)
         {
             try
@@ -1044,7 +1045,7 @@ namespace Redeem
             }
             catch (Exception ex)
             {
-                // Sem ACK, o servidor não consome o código; a marca in-flight expira sozinha.
+                // Sem ACK, o servidor não consome o código nem o reenvia (marca in-flight).
                 Log.LogError(string.Format("Redeem delivery failed; no acknowledgement sent: {0}", ex));
             }
         }
@@ -1220,7 +1221,6 @@ namespace Redeem
 
             // ---- marca in-flight este code para o peer SÓ depois dos pré-checks passarem
             _inFlightCodes[code] = senderId;
-            _inFlightExpires[code] = now.AddSeconds(InFlightTimeoutSeconds);
 
             // ---- monta o pacote de entrega (code é o token do ACK; cliente devolve)
             ZPackage outPkg = new ZPackage();

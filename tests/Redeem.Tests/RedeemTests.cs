@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace Redeem.Tests
@@ -54,6 +55,11 @@ namespace Redeem.Tests
             Assert.Equal("VD_GiveItems", Game.Ask(owner, "ABCD-1234-START"));
             Assert.Equal("$redeem_claim_ack_invalid", Game.Ack(other, "ABCD-1234-START"));
             Assert.Contains("ABCD-1234-START", File.ReadAllText(Path.Combine(data, "code.active.yml")));
+
+            // Sem ACK, o code já entregue não sai de novo depois do prazo da marca in-flight.
+            Thread.Sleep(61000);
+            Game.Advance(2);
+            Assert.Equal("$redeem_claim_code_processing", Game.Ask(owner, "ABCD-1234-START"));
             Assert.Equal("$redeem_claim_delivered starter", Game.Ack(owner, "ABCD-1234-START"));
         }
 
