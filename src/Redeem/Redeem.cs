@@ -633,7 +633,7 @@ namespace Redeem
 
         // Streaming de code.claimed.yml, uma tupla (Code, Timestamp) por linha bem formada.
         // Formato: data(ISO-8601-u) \t Code \t Package \t Jogador, UTF-8.
-        private static IEnumerable<ValueTuple<string, string>> ReadClaimedLines()
+        private static IEnumerable<(string Code, string Timestamp)> ReadClaimedLines()
         {
             using (var fs = new FileStream(CodesClaimedPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var sr = new StreamReader(fs, System.Text.Encoding.UTF8, true, 8192))
@@ -652,7 +652,7 @@ namespace Redeem
                     if (code.Length == 0)
                         continue;
 
-                    yield return new ValueTuple<string, string>(code, parts[0].Trim());
+                    yield return (code, parts[0].Trim());
                 }
             }
         }
@@ -979,7 +979,7 @@ namespace Redeem
                 if (count <= 0)
                     return;
 
-                var resolved = new List<ValueTuple<ItemDrop, GameObject, int, int, int>>();
+                var resolved = new List<(ItemDrop Drop, GameObject Prefab, int Amount, int Quality, int Variant)>();
                 for (int i = 0; i < count; i++)
                 {
                     string prefab = package.ReadString();
@@ -995,13 +995,13 @@ namespace Redeem
                     ItemDrop drop = prefabObj != null ? prefabObj.GetComponent<ItemDrop>() : null;
                     if (drop == null || drop.m_itemData?.m_shared == null)
                         throw new InvalidOperationException("Redeem reward prefab unavailable: " + prefab);
-                    resolved.Add(new ValueTuple<ItemDrop, GameObject, int, int, int>(drop, prefabObj, amount, quality, variant));
+                    resolved.Add((drop, prefabObj, amount, quality, variant));
                 }
 
-                foreach (ValueTuple<ItemDrop, GameObject, int, int, int> stack in resolved)
+                foreach (var stack in resolved)
                 {
-                    ItemDrop drop = stack.Item1;
-                    int remaining = stack.Item3;
+                    ItemDrop drop = stack.Drop;
+                    int remaining = stack.Amount;
                     int maxStack = Mathf.Max(1, drop.m_itemData.m_shared.m_maxStackSize);
                     int maxQuality = Mathf.Max(1, drop.m_itemData.m_shared.m_maxQuality);
                     while (remaining > 0)
@@ -1010,10 +1010,10 @@ namespace Redeem
                         remaining -= amt;
 
                         ItemDrop.ItemData toGive = drop.m_itemData.Clone();
-                        toGive.m_dropPrefab = stack.Item2;
+                        toGive.m_dropPrefab = stack.Prefab;
                         toGive.m_stack = amt;
-                        toGive.m_quality = Mathf.Clamp(stack.Item4, 1, maxQuality);
-                        toGive.m_variant = Mathf.Max(0, stack.Item5);
+                        toGive.m_quality = Mathf.Clamp(stack.Quality, 1, maxQuality);
+                        toGive.m_variant = Mathf.Max(0, stack.Variant);
 
                         // Se não couber, joga no chão.
                         Vector3 drop1 = lp.transform.position + lp.transform.forward * 1.25f + Vector3.up * SpawnYOffset;
