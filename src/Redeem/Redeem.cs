@@ -40,7 +40,7 @@ namespace Redeem
             Config.SaveOnConfigSet = false;
             try
             {
-                SetupServerSyncAndWatcher();
+                SetupServerSync();
                 _harmony.PatchAll();
                 _bootstrapped = true;
             }
@@ -116,7 +116,7 @@ namespace Redeem
 
         #endregion
 
-        public void SetupServerSyncAndWatcher()
+        public void SetupServerSync()
         {
             ConfigSync = new ConfigSync(Info.Metadata.GUID)
             {
@@ -1016,18 +1016,18 @@ namespace Redeem
                         toGive.m_variant = Mathf.Max(0, stack.Variant);
 
                         // Se não couber, joga no chão.
-                        Vector3 drop1 = lp.transform.position + lp.transform.forward * 1.25f + Vector3.up * SpawnYOffset;
+                        Vector3 dropPosition = lp.transform.position + lp.transform.forward * 1.25f + Vector3.up * SpawnYOffset;
 
                         if (!inv.CanAddItem(toGive, toGive.m_stack))
                         {
-                            ItemDrop.DropItem(toGive, amt, drop1, Quaternion.identity);
+                            ItemDrop.DropItem(toGive, amt, dropPosition, Quaternion.identity);
                             continue;
                         }
 
                         if (!inv.AddItem(toGive))
                         {
                             if (toGive.m_stack > 0)
-                                ItemDrop.DropItem(toGive, toGive.m_stack, drop1, Quaternion.identity);
+                                ItemDrop.DropItem(toGive, toGive.m_stack, dropPosition, Quaternion.identity);
                         }
                     }
                 }
@@ -1161,8 +1161,8 @@ namespace Redeem
             attempts.Add(now);
 
             // Cooldown por peer entre pedidos consecutivos.
-            if (_lastRequestByPeer.TryGetValue(senderId, out DateTime lastSameCode)
-                && (now - lastSameCode).TotalSeconds < DebounceSeconds)
+            if (_lastRequestByPeer.TryGetValue(senderId, out DateTime lastRequest)
+                && (now - lastRequest).TotalSeconds < DebounceSeconds)
             {
                 SendResultTo(senderId, success: false, token: "$redeem_claim_rate_limited_retry");
                 return;
