@@ -158,7 +158,7 @@ namespace Redeem
                 };
                 _configWatcher.Changed += OnConfigFileChanged;
                 _configWatcher.Created += OnConfigFileChanged;
-                _configWatcher.Renamed += (_, a) => OnConfigFileChanged(_, a);
+                _configWatcher.Renamed += OnConfigFileChanged;
                 _configWatcher.Error += (_, a) => Logger.LogWarning(string.Format("Configuration watcher failed: {0}", a.GetException()));
 
                 _watcherReady = true;
