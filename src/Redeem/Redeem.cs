@@ -53,7 +53,7 @@ namespace Redeem
             SetupConfigWatcher();
 
             StartCoroutine(FilePoller());
-            StartCoroutine(InFlightAndAntiFloodSweeper());
+            StartCoroutine(RecentClaimedSweeper());
         }
 
         private static bool _bootstrapped;
@@ -81,10 +81,6 @@ namespace Redeem
 
         // Bloqueio automático após exceder o limite (15 min).
         private const int BlockSeconds = 900;
-
-        // TTL da marca de "código em entrega". Sem uso: a marca fica até o ACK do dono, pois
-        // um cliente que omite o ACK pode já ter os itens e pediria o mesmo code de novo.
-        private const int InFlightTimeoutSeconds = 60;
 
         // Tamanho máximo aceito para code/package em requisições, arquivos YAML e
         // auditoria. Evita payloads artificiais que poderiam inflar memória ou logs.
@@ -234,22 +230,12 @@ namespace Redeem
             }
         }
 
-        private System.Collections.IEnumerator InFlightAndAntiFloodSweeper()
+        private System.Collections.IEnumerator RecentClaimedSweeper()
         {
             var wait = new WaitForSeconds(1f);
             while (true)
             {
-                DateTime nowSweep = DateTime.UtcNow;
-                foreach (KeyValuePair<string, DateTime> kv in _inFlightExpires.ToList())
-                {
-                    if (kv.Value > nowSweep)
-                        continue;
-
-                    _inFlightExpires.Remove(kv.Key);
-                    _inFlightCodes.Remove(kv.Key);
-                }
-
-                DateTime claimedCutoff = nowSweep.AddDays(-RecentClaimedTtlDays);
+                DateTime claimedCutoff = DateTime.UtcNow.AddDays(-RecentClaimedTtlDays);
                 foreach (KeyValuePair<string, DateTime> entry in _recentClaimed.ToList())
                 {
                     if (entry.Value < claimedCutoff)
@@ -1107,7 +1093,6 @@ namespace Redeem
         private static readonly Dictionary<long, List<DateTime>> _attemptsByPeer = new Dictionary<long, List<DateTime>>();
         private static readonly Dictionary<long, DateTime> _peerBlockedUntil = new Dictionary<long, DateTime>();
         private static readonly Dictionary<string, long> _inFlightCodes = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
-        private static readonly Dictionary<string, DateTime> _inFlightExpires = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
 
         // Recebe o pedido de resgate do cliente (lado servidor).
         private static void OnRpcRedeemRequest_Server(long senderId, string code)
@@ -1203,19 +1188,12 @@ namespace Redeem
                 return;
             }
 
-            // Limpa marca de in-flight expirada antes de checar a duplicata.
+            // A marca in-flight fica até o ACK do dono: um cliente que omite o ACK pode já ter
+            // os itens e pediria o mesmo code de novo.
             if (_inFlightCodes.ContainsKey(code))
             {
-                if (_inFlightExpires.TryGetValue(code, out DateTime exp) && now > exp)
-                {
-                    _inFlightCodes.Remove(code);
-                    _inFlightExpires.Remove(code);
-                }
-                else
-                {
-                    SendResultTo(senderId, success: false, token: "$redeem_claim_code_processing");
-                    return;
-                }
+                SendResultTo(senderId, success: false, token: "$redeem_claim_code_processing");
+                return;
             }
 
             // ---- marca in-flight este code para o peer SÓ depois dos pré-checks passarem
@@ -1259,13 +1237,12 @@ namespace Redeem
 
             if (!_inFlightCodes.TryGetValue(code, out long inFlightOwner) || inFlightOwner != senderId)
             {
-                // in-flight ausente ou expirado: trata como inválido (impede ACK forjado).
+                // in-flight ausente: trata como inválido (impede ACK forjado).
                 SendResultTo(senderId, success: false, token: "$redeem_claim_ack_invalid");
                 return;
             }
 
             _inFlightCodes.Remove(code);
-            _inFlightExpires.Remove(code);
 
             // Remove de _codes, grava code.active.yml e só então registra em
             // code.claimed.yml/_recentClaimed.

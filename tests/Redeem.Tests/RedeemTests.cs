@@ -56,7 +56,7 @@ namespace Redeem.Tests
             Assert.Equal("$redeem_claim_ack_invalid", Game.Ack(other, "ABCD-1234-START"));
             Assert.Contains("ABCD-1234-START", File.ReadAllText(Path.Combine(data, "code.active.yml")));
 
-            // Sem ACK, o code já entregue não sai de novo depois do prazo da marca in-flight.
+            // Sem ACK, o code já entregue não sai de novo, nem passados 60 s.
             Thread.Sleep(61000);
             Game.Advance(2);
             Assert.Equal("$redeem_claim_code_processing", Game.Ask(owner, "ABCD-1234-START"));
